@@ -1,0 +1,8 @@
+namespace DBModel.Enums;
+
+public enum HardwareActionType
+{
+    Test,
+    Status,
+    Open
+}

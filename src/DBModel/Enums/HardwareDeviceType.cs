@@ -1,0 +1,6 @@
+namespace DBModel.Enums;
+
+public enum HardwareDeviceType
+{
+    CashDrawer
+}

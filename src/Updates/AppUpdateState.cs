@@ -1,0 +1,12 @@
+namespace HardwareShared.Updates
+{
+    public enum AppUpdateState
+    {
+        Idle,
+        Available,
+        Downloading,
+        Verifying,
+        Installing,
+        Failed
+    }
+}

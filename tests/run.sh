@@ -1,0 +1,15 @@
+#!/bin/sh
+# Builds HardwareShared and runs its tests. Needs root: it installs and starts CUPS so that
+# HardwareDiscovery has a printer queue to list.
+set -e
+cd "$(dirname "$0")/.."
+
+if ! command -v cupsd >/dev/null 2>&1; then
+    apt-get update
+    DEBIAN_FRONTEND=noninteractive apt-get install -y cups-daemon cups-client
+fi
+pgrep -x cupsd >/dev/null 2>&1 || cupsd
+# The queue only has to exist; nothing is printed to it.
+lpadmin -p TestPrinter -E -v ipp://127.0.0.1:8631/ipp/print -m raw
+
+dotnet test tests/HardwareShared.Tests.csproj
