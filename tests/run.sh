@@ -12,4 +12,6 @@ pgrep -x cupsd >/dev/null 2>&1 || cupsd
 # The queue only has to exist; nothing is printed to it.
 lpadmin -p TestPrinter -E -v ipp://127.0.0.1:8631/ipp/print -m raw
 
+dotnet build example
+dotnet build stubs/Server
 dotnet test tests/HardwareShared.Tests.csproj
