@@ -15,11 +15,7 @@ public static class Helper
     /// </summary>
     public static Func<HttpRequestMessage, X509Certificate2?, X509Chain?, SslPolicyErrors, bool>? ServerCertificateCustomValidationCallback { get; set; }
 
+    /// <summary>A handler that uses ServerCertificateCustomValidationCallback when it is set.</summary>
     public static HttpClientHandler CreateHttpClientHandler()
-    {
-        var handler = new HttpClientHandler();
-        if (ServerCertificateCustomValidationCallback != null)
-            handler.ServerCertificateCustomValidationCallback = ServerCertificateCustomValidationCallback;
-        return handler;
-    }
+        => new HttpClientHandler { ServerCertificateCustomValidationCallback = ServerCertificateCustomValidationCallback };
 }

@@ -53,25 +53,29 @@ while (true)
         {
             var prefix = $"{request.QueryString["app"]}-{request.QueryString["platform"]}-";
             var best = Directory.GetFiles(folder)
-                .Select(path => (Path: path, Name: Path.GetFileName(path)))
-                .Where(f => f.Name.StartsWith(prefix, StringComparison.Ordinal))
-                .Select(f => (f.Path, f.Name, Ok: int.TryParse(f.Name[prefix.Length..].Split('.')[0], out var code), Code: code))
+                .Select(path => Path.GetFileName(path))
+                .Where(name => name.StartsWith(prefix, StringComparison.Ordinal))
+                .Select(name => (Name: name, Ok: int.TryParse(name[prefix.Length..].Split('.')[0], out var code), Code: code))
                 .Where(f => f.Ok)
                 .OrderByDescending(f => f.Code)
                 .FirstOrDefault();
-            object answer = best.Name is null
-                ? new { result = false }
-                : new
+            object answer = new { result = false };
+            if (best.Name is not null)
+            {
+                // One read gives both the hash and the size of the file as it is now.
+                var bytes = await File.ReadAllBytesAsync(Path.Combine(folder, best.Name));
+                answer = new
                 {
                     result = true,
                     data = new
                     {
                         code = best.Code,
                         url = "/" + best.Name,
-                        sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(best.Path))).ToLowerInvariant(),
-                        size = new FileInfo(best.Path).Length
+                        sha256 = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant(),
+                        size = bytes.LongLength
                     }
                 };
+            }
             response.ContentType = "application/json";
             await response.OutputStream.WriteAsync(JsonSerializer.SerializeToUtf8Bytes(answer));
         }
