@@ -1,10 +1,3 @@
-using System.IO.Compression;
-using System.Text.Json;
-using ShareLibrary;
-using Microsoft.Maui.ApplicationModel;
-using Microsoft.Maui.Controls;
-using Microsoft.Maui.Storage;
-
 namespace HardwareShared.Updates;
 
 /// <summary>
