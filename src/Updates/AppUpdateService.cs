@@ -160,9 +160,9 @@ namespace HardwareShared.Updates
 
                 var ext = PlatformName == "android" ? ".apk" : ".zip";
                 Directory.CreateDirectory(DownloadsDir);
-                var filePath = Path.Combine(DownloadsDir, $"{options.AppName}-{manifest!.Code}{ext}");
+                var filePath = Path.Combine(DownloadsDir, $"{options.AppName}-{manifest.Code}{ext}");
 
-                EnsureFreeDiskSpace(manifest!.Size);
+                EnsureFreeDiskSpace(manifest.Size);
                 await DownloadWithHashAsync(manifest, filePath, ct);
 
                 SetState(AppUpdateState.Installing);
