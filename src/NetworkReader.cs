@@ -24,8 +24,8 @@ public static class NetworkReader
         var connectTask = client.ConnectAsync(ip, port);
         // The connect gets a fixed 5 s, separate from timeoutMs; a timeout or failed connect
         // returns null.
-        var directTask = await Task.WhenAny(connectTask, Task.Delay(5000));
-        if (directTask != connectTask || !client.Connected) return null;
+        var connectWinner = await Task.WhenAny(connectTask, Task.Delay(5000));
+        if (connectWinner != connectTask || !client.Connected) return null;
         await connectTask;
 
         using var stream = client.GetStream();
